@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
+using System.Configuration;
 
 namespace KukaCoreInterface
 {
@@ -316,7 +317,7 @@ namespace KukaCoreInterface
 
             try
             {
-                IP_ADDRESS = "192.168.0.50";
+                IP_ADDRESS = ConfigurationManager.AppSettings["IP_ADDRESS"] ?? "192.168.0.50";
                 PORT_NUMBER = 6008;
                 ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
                 IPAddress ipAddress = IPAddress.Parse(IP_ADDRESS);
