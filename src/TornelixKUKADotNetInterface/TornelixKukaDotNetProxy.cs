@@ -123,9 +123,9 @@ namespace KukaCoreInterface
                 sPositionCallback(Convert.ToDouble(x),
                                   Convert.ToDouble(y),
                                   Convert.ToDouble(z),
-                                  Convert.ToDouble(A),
-                                  Convert.ToDouble(B),
                                   Convert.ToDouble(C),
+                                  Convert.ToDouble(B),
+                                  Convert.ToDouble(A),
                                   Convert.ToInt32(Status),
                                   Convert.ToInt32(Turn),
                                   motionComplete);
@@ -166,9 +166,9 @@ namespace KukaCoreInterface
                                  Convert.ToDouble(x),
                                   Convert.ToDouble(y),
                                   Convert.ToDouble(z),
-                                  Convert.ToDouble(A),
-                                  Convert.ToDouble(B),
                                   Convert.ToDouble(C),
+                                  Convert.ToDouble(B),
+                                  Convert.ToDouble(A),
                                   Convert.ToInt32(Status),
                                   Convert.ToInt32(Turn),
                                 motionComplete);
@@ -212,7 +212,7 @@ namespace KukaCoreInterface
 
             if (sForwardKinematicsCallback != null)
             {
-                sForwardKinematicsCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C), Convert.ToInt32(Status), Convert.ToInt32(Turn));
+                sForwardKinematicsCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(C), Convert.ToDouble(B), Convert.ToDouble(A), Convert.ToInt32(Status), Convert.ToInt32(Turn));
             }
         }
 
@@ -238,7 +238,7 @@ namespace KukaCoreInterface
 
             if (sToolFrameCallback != null)
             {
-                sToolFrameCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C), Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6));
+                sToolFrameCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(C), Convert.ToDouble(B), Convert.ToDouble(A), Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6));
             }
         }
 
@@ -490,13 +490,19 @@ namespace KukaCoreInterface
                         {
                             case 1:
                                 FireFullPositionUpdate(A1[0].InnerText, A2[0].InnerText, A3[0].InnerText, A4[0].InnerText, A5[0].InnerText, A6[0].InnerText, x[0].InnerText, y[0].InnerText, z[0].InnerText, A[0].InnerText, B[0].InnerText, C[0].InnerText, Status[0].InnerText, Turn[0].InnerText, false);
+                                FirePositionUpdate(x[0].InnerText, y[0].InnerText, z[0].InnerText, A[0].InnerText, B[0].InnerText, C[0].InnerText, Status[0].InnerText, Turn[0].InnerText, false);
+                                FireJointsUpdate(A1[0].InnerText, A2[0].InnerText, A3[0].InnerText, A4[0].InnerText, A5[0].InnerText, A6[0].InnerText, false);
                                 SetStatus("Program is ready for execution.");
                                 break;
                             case 2:
                                 FireFullPositionUpdate(A1[0].InnerText, A2[0].InnerText, A3[0].InnerText, A4[0].InnerText, A5[0].InnerText, A6[0].InnerText, x[0].InnerText, y[0].InnerText, z[0].InnerText, A[0].InnerText, B[0].InnerText, C[0].InnerText, Status[0].InnerText, Turn[0].InnerText, true);
+                                FirePositionUpdate(x[0].InnerText, y[0].InnerText, z[0].InnerText, A[0].InnerText, B[0].InnerText, C[0].InnerText, Status[0].InnerText, Turn[0].InnerText, true);
+                                FireJointsUpdate(A1[0].InnerText, A2[0].InnerText, A3[0].InnerText, A4[0].InnerText, A5[0].InnerText, A6[0].InnerText, true);
                                 break;
                             case 3:
                                 FireFullPositionUpdate(A1[0].InnerText, A2[0].InnerText, A3[0].InnerText, A4[0].InnerText, A5[0].InnerText, A6[0].InnerText, x[0].InnerText, y[0].InnerText, z[0].InnerText, A[0].InnerText, B[0].InnerText, C[0].InnerText, Status[0].InnerText, Turn[0].InnerText, false);
+                                FirePositionUpdate(x[0].InnerText, y[0].InnerText, z[0].InnerText, A[0].InnerText, B[0].InnerText, C[0].InnerText, Status[0].InnerText, Turn[0].InnerText, false);
+                                FireJointsUpdate(A1[0].InnerText, A2[0].InnerText, A3[0].InnerText, A4[0].InnerText, A5[0].InnerText, A6[0].InnerText, false);
                                 break;
                             case 4:
                                 ProgramRunning = false;
@@ -551,6 +557,7 @@ namespace KukaCoreInterface
                 handler.Close();
             }
 
+            bConnected = false;
             bAbortRcvThread = true;
 
             if (!shuttingDown)
