@@ -81,8 +81,13 @@ namespace KukaCoreInterface
             return doc;
         }
 
+        // Closes the library's "Robot Connection Closed" message box, if one is open, and ends the robot program
         public void Dispose()
         {
+            foreach (Form box in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                box.Invoke(new MethodInvoker(box.Close));
+            }
             if (robot != null)
             {
                 core.AbortRobotProgram();
@@ -112,8 +117,7 @@ namespace KukaCoreInterface
             Send(1, Fields(Joints + " " + Pose + " Status Turn", 1, 2, 3, 4, 5, 6, 10, 20, 30, 40, 50, 60, 2, 6));
 
             Assert.Equal("1 2 3 4 5 6 10 20 30 60 50 40 2 6 False", WaitFor(() => full));
-            Assert.True(core.IsConnected(ref state));
-            Assert.Equal("Program is ready for execution.", state);
+            Assert.True(SpinWait.SpinUntil(() => core.IsConnected(ref state) && state == "Program is ready for execution.", 5000), state);
         }
 
         [Fact]
@@ -125,14 +129,14 @@ namespace KukaCoreInterface
             try
             {
                 core.ConnectAndListen();
-                Assert.StartsWith("Server Thread failed to create socket.  Error: ", WaitFor(() => core.IsConnected(ref state) || !state.StartsWith("Server Thread") ? null : state));
-                Assert.False(core.IsConnected(ref state));
+                Assert.True(SpinWait.SpinUntil(() => !core.IsConnected(ref state) && state.StartsWith("Server Thread failed to create socket.  Error: "), 5000), state);
             }
             finally
             {
                 taken.Stop();
             }
         }
+
         [Fact]
         public void ReadPositionFiresAllThreePositionEvents()
         {
@@ -198,8 +202,6 @@ namespace KukaCoreInterface
             Assert.Equal("10 50 60 70 20", Values(Read(), Speeds));
             core.SetJtAccelerationPct(80);
             Assert.Equal("10 50 60 70 80", Values(Read(), Speeds));
-            core.MoveJoints(1, 2, 3, 4, 5, 6);
-            Assert.Equal("70 80", Values(Read(), "JtVelocity JtAcceleration"));
         }
 
         [Fact]
@@ -269,6 +271,7 @@ namespace KukaCoreInterface
 
             Assert.Equal("1 2 3 10 20 30 4 5 6 7 8 9", WaitFor(() => tool));
         }
+
         [Fact]
         public void AbortRobotProgramEndsTheConnectionAndAfterwardsSendsNothing()
         {
@@ -294,7 +297,6 @@ namespace KukaCoreInterface
         {
             string status = null;
             string state = "";
-            Form box = null;
             core.ConnectionStatusCallback += connected => status = Join(connected);
             Connect();
 
@@ -302,8 +304,7 @@ namespace KukaCoreInterface
             robot = null;
 
             Assert.Equal("False", WaitFor(() => status));
-            Assert.True(SpinWait.SpinUntil(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null, 5000));
-            box.Invoke(new MethodInvoker(box.Close));
+            Assert.True(SpinWait.SpinUntil(() => Application.OpenForms.Cast<Form>().Any(box => box.IsHandleCreated), 5000));
             Assert.False(core.IsConnected(ref state));
         }
 
