@@ -109,8 +109,7 @@ namespace KukaCoreInterface
                     SpeedValues = Take(msg, Speeds, type);
                     break;
                 case "11":
-                    Take(msg, "MsgType", type);
-                    Console.WriteLine("Emergency stop: robot stopped");
+                    Console.WriteLine("got 11: emergency stop, robot stopped");
                     break;
                 case "12":
                     Take(msg, "MsgType", type);
