@@ -51,7 +51,7 @@ namespace KukaCoreInterface
             }
             Console.WriteLine("Connected to " + host + ":" + port);
             stream = client.GetStream();
-            Send("1", Joints + " " + Pose, JointValues.Concat(JointValues));
+            SendPosition("1");
 
             byte[] bytes = new byte[1024];
             string data = "";
@@ -92,18 +92,18 @@ namespace KukaCoreInterface
             {
                 case "3":
                     Take(msg, "MsgType", type);
-                    Send("3", Joints + " " + Pose, JointValues.Concat(JointValues));
+                    SendPosition("3");
                     break;
                 case "8":
                     got = Take(msg, Pose + " Status Turn Velocity Acceleration", type);
                     JointValues = got.Take(6).ToArray();
                     Status = got[6];
                     Turn = got[7];
-                    Send("2", Joints + " " + Pose, JointValues.Concat(JointValues));
+                    SendPosition("2");
                     break;
                 case "9":
                     JointValues = Take(msg, Joints + " JtVelocity JtAcceleration", type).Take(6).ToArray();
-                    Send("2", Joints + " " + Pose, JointValues.Concat(JointValues));
+                    SendPosition("2");
                     break;
                 case "10":
                     SpeedValues = Take(msg, Speeds, type);
@@ -136,6 +136,12 @@ namespace KukaCoreInterface
                     break;
             }
             return true;
+        }
+
+        // Sends the joints and the pose, which are the same six values
+        static void SendPosition(string type)
+        {
+            Send(type, Joints + " " + Pose, JointValues.Concat(JointValues));
         }
 
         // Sends one RACData document: the MsgType, the given fields, and the robot's Status and Turn
