@@ -288,6 +288,7 @@ namespace KukaCoreInterface
             return bConnected;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AbortRobotProgram()
         {
             shuttingDown = true;
@@ -442,7 +443,7 @@ namespace KukaCoreInterface
                         break;
                     }
 
-                    if (shuttingDown == true)
+                    if (shuttingDown == true && bDataReadyToSend == false)
                     {
                         bAbortRcvThread = true;
                         break;
@@ -532,7 +533,7 @@ namespace KukaCoreInterface
                     if (se.ErrorCode != 10035)
                     {
                         handler.Close();
-                        return;
+                        break;
                     }
                 }
                 catch (Exception se)
@@ -542,13 +543,22 @@ namespace KukaCoreInterface
 
                 if (bDataReadyToSend == true)
                 {
-                    bDataReadyToSend = false;
                     string sXmlText = null;
-
-                    sXmlText = SendXML.InnerXml;
+                    lock (this)
+                    {
+                        bDataReadyToSend = false;
+                        sXmlText = SendXML.InnerXml;
+                    }
 
                     byte[] msg = Encoding.ASCII.GetBytes(sXmlText);
-                    handler.Send(msg, 0, msg.Length, SocketFlags.None);
+                    try
+                    {
+                        handler.Send(msg, 0, msg.Length, SocketFlags.None);
+                    }
+                    catch (SocketException)
+                    {
+                        break;
+                    }
                 }
             }
 
@@ -568,6 +578,7 @@ namespace KukaCoreInterface
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool HitRobotEStop()
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");
@@ -578,6 +589,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool GetJointRanges()
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");
@@ -590,6 +602,7 @@ namespace KukaCoreInterface
 
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetVelocityPct(double velPct)
         {
             this.VelocityPct = velPct;
@@ -609,6 +622,7 @@ namespace KukaCoreInterface
             bDataReadyToSend = true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetAccelerationPct(double accelPct)
         {
             this.AccelerationPct = accelPct;
@@ -627,6 +641,7 @@ namespace KukaCoreInterface
 
             bDataReadyToSend = true;
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetJtVelocityPct(double velPct)
         {
             this.JtVelocityPct = velPct;
@@ -646,6 +661,7 @@ namespace KukaCoreInterface
             bDataReadyToSend = true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetJtAccelerationPct(double accelPct)
         {
             this.JtAccelerationPct = accelPct;
@@ -665,6 +681,7 @@ namespace KukaCoreInterface
             bDataReadyToSend = true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool ReadFullRobotPosition()
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");
@@ -675,6 +692,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool ReadRobotPosition(ref double x, ref double y, ref double z,
                                 ref double rx, ref double ry, ref double rz)
         {
@@ -686,6 +704,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool DriveToRobotPosition(double x, double y, double z,
                                         double rx, double ry, double rz,
                                         int status, int turn)
@@ -719,6 +738,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool GetJoints(ref double j1, ref double j2, ref double j3,
                                     ref double j4, ref double j5, ref double j6)
         {
@@ -730,6 +750,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool MoveJoints(double j1, double j2, double j3,
                                     double j4, double j5, double j6)
         {
@@ -759,6 +780,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool DoInverseKinematics(double x, double y, double z, double rx, double ry, double rz, int status, int turn)
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");
@@ -785,6 +807,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool DoForwardKinematics(double j1, double j2, double j3, double j4, double j5, double j6)
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");
@@ -808,6 +831,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool GetRobotTCPFrameInRobotFlangeFrame()
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");
@@ -818,6 +842,7 @@ namespace KukaCoreInterface
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool SetRobotTCPFrameInRobotFlangeFrame(double x, double y, double z, double rx, double ry, double rz)
         {
             XmlNodeList msgType = SendXML.GetElementsByTagName("MsgType");

@@ -41,9 +41,13 @@ namespace KukaCoreInterface
             return Join(tags.Split(' ').Select(tag => doc.GetElementsByTagName(tag)[0].InnerText).ToArray());
         }
 
-        void Connect()
+        void Connect(Action listening = null)
         {
             core.ConnectAndListen();
+            if (listening != null)
+            {
+                listening();
+            }
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 try
@@ -172,6 +176,19 @@ namespace KukaCoreInterface
             Send(2, Fields(Pose + " Status Turn", 100, 200, 300, 30, 20, 10, 2, 6) + Fields(Joints, 1, 2, 3, 4, 5, 6));
 
             Assert.Equal("100 200 300 10 20 30 2 6 True", WaitFor(() => position));
+
+            // Calls made while the library sends: each message it sends is one call's, whole
+            for (int i = 1; i <= 2000; i++)
+            {
+                core.DriveToRobotPosition(i, i, i, i, i, i, i, i);
+            }
+            string last = null;
+            while (last != "2000")
+            {
+                string[] values = Values(Read(), Pose + " Status Turn").Split(' ');
+                Assert.All(values, value => Assert.Equal(values[0], value));
+                last = values[0];
+            }
         }
 
         [Fact]
@@ -272,15 +289,28 @@ namespace KukaCoreInterface
             Assert.Equal("1 2 3 10 20 30 4 5 6 7 8 9", WaitFor(() => tool));
         }
 
-        [Fact]
-        public void AbortRobotProgramEndsTheConnectionAndAfterwardsSendsNothing()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AbortRobotProgramEndsTheConnectionAndAfterwardsSendsNothing(bool beforeTheRobotConnects)
         {
             string status = null;
             string state = "";
             core.ConnectionStatusCallback += connected => status = Join(connected);
-            Connect();
 
-            core.AbortRobotProgram();
+            if (beforeTheRobotConnects)
+            {
+                // The robot's first message comes in before the abort has gone out
+                string position = Fields(Joints + " " + Pose + " Status Turn", 1, 2, 3, 4, 5, 6, 10, 20, 30, 40, 50, 60, 2, 6);
+                byte[] first = Encoding.ASCII.GetBytes("<RACData><MsgType>1</MsgType>" + position + "</RACData>");
+                Connect(core.AbortRobotProgram);
+                robot.Client.Send(first);
+            }
+            else
+            {
+                Connect();
+                core.AbortRobotProgram();
+            }
             Assert.Equal("6", Values(Read(), "MsgType"));
             robot.Close();
             Assert.True(SpinWait.SpinUntil(() => !core.IsConnected(ref state), 5000));
@@ -292,15 +322,34 @@ namespace KukaCoreInterface
             Assert.Empty(Application.OpenForms);
         }
 
-        [Fact]
-        public void RobotClosingTheConnectionIsReported()
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(true, true)]
+        public void RobotClosingTheConnectionIsReported(bool reset, bool commandPending)
         {
             string status = null;
             string state = "";
             core.ConnectionStatusCallback += connected => status = Join(connected);
             Connect();
 
-            robot.Close();
+            TcpClient closing = robot;
+            closing.Client.LingerState = new LingerOption(reset, 0);
+            if (commandPending)
+            {
+                // The program answers the robot's message with a call as the robot drops the connection
+                core.InverseKinematicsCallback += (a1, a2, a3, a4, a5, a6) =>
+                {
+                    closing.Client.Close();
+                    Thread.Sleep(300);
+                    core.HitRobotEStop();
+                };
+                Send(14, Fields(Joints, 1, 2, 3, 4, 5, 6));
+            }
+            else
+            {
+                closing.Client.Close();
+            }
             robot = null;
 
             Assert.Equal("False", WaitFor(() => status));
