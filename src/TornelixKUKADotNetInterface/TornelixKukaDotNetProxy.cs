@@ -532,7 +532,6 @@ namespace KukaCoreInterface
                     // 10035 == WSAEWOULDBLOCK
                     if (se.ErrorCode != 10035)
                     {
-                        handler.Close();
                         break;
                     }
                 }

@@ -300,7 +300,7 @@ namespace KukaCoreInterface
 
             if (beforeTheRobotConnects)
             {
-                // The robot's first message comes in before the abort has gone out
+                // The robot's first message comes in before the abort has gone out; built beforehand, it follows the connect at once
                 string position = Fields(Joints + " " + Pose + " Status Turn", 1, 2, 3, 4, 5, 6, 10, 20, 30, 40, 50, 60, 2, 6);
                 byte[] first = Encoding.ASCII.GetBytes("<RACData><MsgType>1</MsgType>" + position + "</RACData>");
                 Connect(core.AbortRobotProgram);
