@@ -535,7 +535,7 @@ namespace KukaCoreInterface
                         break;
                     }
                 }
-                catch (Exception se)
+                catch (Exception)
                 {
                     data = "";
                 }
@@ -573,7 +573,7 @@ namespace KukaCoreInterface
             {
                 // Notify the client of the fact.
                 FireConnectionStatusUpdate(false);
-                MessageBox.Show(string.Format("Robot Connection Closed"));
+                MessageBox.Show("Robot Connection Closed");
             }
         }
 
