@@ -381,7 +381,7 @@ namespace KukaCoreInterface
                 }
                 catch (SocketException se)
                 {
-                    if (se.ErrorCode != 10035)
+                    if (se.SocketErrorCode != SocketError.WouldBlock)
                     {
                         SetStatus("Server Thread failed to create socket.  Error: " + se.Message);
                         if (listener != null)
@@ -529,8 +529,7 @@ namespace KukaCoreInterface
                 }
                 catch (SocketException se)
                 {
-                    // 10035 == WSAEWOULDBLOCK
-                    if (se.ErrorCode != 10035)
+                    if (se.SocketErrorCode != SocketError.WouldBlock)
                     {
                         break;
                     }
