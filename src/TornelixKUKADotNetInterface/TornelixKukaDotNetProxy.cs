@@ -177,7 +177,7 @@ namespace KukaCoreInterface
 
         private void FireJointRangeUpdate(string a1, string a2, string a3, string a4, string a5, string a6,
                                             string x, string y, string z, string A, string B, string C,
-                                            string JtVelocityPct, string JtAccelerationPct)
+                                            string JtVelocity, string JtAcceleration)
         {
             if (shuttingDown)
             {
@@ -198,8 +198,8 @@ namespace KukaCoreInterface
                                     Convert.ToDouble(a4),
                                     Convert.ToDouble(a5),
                                     Convert.ToDouble(a6),
-                                    Convert.ToDouble(JtVelocityPct),
-                                    Convert.ToDouble(JtAccelerationPct));
+                                    Convert.ToDouble(JtVelocity),
+                                    Convert.ToDouble(JtAcceleration));
             }
         }
 
@@ -459,7 +459,7 @@ namespace KukaCoreInterface
 
                         XmlNodeList msgType = RcvXml.GetElementsByTagName("MsgType");
                         XmlNodeList progNum = RcvXml.GetElementsByTagName("ProgNum");
-                        XmlNodeList MessageCount = RcvXml.GetElementsByTagName("InspectionIndex");
+                        XmlNodeList InspectionIndex = RcvXml.GetElementsByTagName("InspectionIndex");
                         XmlNodeList position = RcvXml.GetElementsByTagName("Position");
                         XmlNodeList x = RcvXml.GetElementsByTagName("XPos");
                         XmlNodeList y = RcvXml.GetElementsByTagName("YPos");
